@@ -85,7 +85,7 @@ namespace HSPIVCIVUtils
                     {
                         if (decsriptions[i] == 0x00)
                         {
-                            string RdrName = Encoding.ASCII.GetString(decsriptions, iCurPos, i - iCurPos - 1);
+                            string RdrName = Encoding.ASCII.GetString(decsriptions, iCurPos, i - iCurPos);
                             // The list is created only when the first name is found, so the caller
                             // receives null, never an empty list.
                             if (availReaders == null)
