@@ -458,7 +458,7 @@ namespace HSPIVCIVUtils
                 }
 
                 // 5F 2F PIN Usage
-                if ((discoveryObjectTLV[ptr] != 0x5F) && (discoveryObjectTLV[ptr + 1] != 0x2F))
+                if ((discoveryObjectTLV[ptr] != 0x5F) || (discoveryObjectTLV[ptr + 1] != 0x2F))
                 {
                     throw new HSASN1DERUtils.ASN1DERException("The ASN1(2) format of the discovery object is invalid", asn1Ret);
                 }
