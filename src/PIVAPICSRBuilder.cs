@@ -309,12 +309,20 @@ namespace HSPIVCIVUtils
                     throw new PIVAPIException("PublicKey argument is invalid", PIVAPIReturnCode.NO_OP);
                 }
 
-                // Skips the first two bytes of the key object, the outer tag and a one-byte
-                // length. The entries parsed are the inner 0x81 and 0x82 TLVs.
-                rc = ASN1Utilities.ExtractDERTLVEntries(
-                        publicKey.Skip(2).ToArray<byte>(),
-                        publicKey.Length - 2,
-                        ref tlvEntries);
+                // The two-byte 0x7F 0x49 tag is handled by skipping its first byte, so the
+                // extractor reads 0x49 as the tag. The entries parsed are the inner 0x81 and 0x82
+                // TLVs of its value.
+                KeyValuePair<byte, byte[]> keyObject = new KeyValuePair<byte, byte[]>();
+                int ptr = 0;
+                rc = ASN1Utilities.ExtractDERTLVEntry(
+                        publicKey.Skip(1).ToArray<byte>(),
+                        publicKey.Length - 1,
+                        ref keyObject,
+                        ref ptr);
+                if (rc == ASN1ReturnCode.ERR_OK)
+                {
+                    rc = ASN1Utilities.ExtractDERTLVEntries(keyObject.Value, keyObject.Value.Length, ref tlvEntries);
+                }
                 if (rc != ASN1ReturnCode.ERR_OK)
                 {
                     throw new PIVAPIException(
@@ -678,9 +686,11 @@ namespace HSPIVCIVUtils
                 }
 
                 List<KeyValuePair<byte, byte[]>> readTLV = null;
-                // Skips the leading 7C tag of the response template before parsing its inner
-                // entries.
-                ASN1Utilities.ExtractDERTLVEntries(buffer.Skip(1).ToArray<byte>(), (int)bufferLen - 1, ref readTLV);
+                // Reads the value of the 7C response template, then parses its inner entries.
+                KeyValuePair<byte, byte[]> template = new KeyValuePair<byte, byte[]>();
+                int ptr = 0;
+                ASN1Utilities.ExtractDERTLVEntry(buffer, (int)bufferLen, ref template, ref ptr);
+                ASN1Utilities.ExtractDERTLVEntries(template.Value, template.Value.Length, ref readTLV);
                 // The 0x82 entry is accepted only if its length equals the key size. For RSA1024
                 // that is 128 bytes.
                 KeyValuePair<byte, byte[]> sig = readTLV.Find(x => (x.Key == 0x82 && x.Value.Length == keyBits/8));
@@ -691,13 +701,14 @@ namespace HSPIVCIVUtils
                     throw new PIVAPIException("Failed to find the resulting signature");
                 }
 
-                // On success buffer is replaced by the bare signature. On failure the caller
-                // receives whatever buffer held.
+                // On success buffer is replaced by the bare signature. On failure the catch
+                // block clears it, so the caller receives null.
                 buffer = sig.Value;
             }
             catch (Exception ex)
             {
                 string retString = string.Empty;
+                buffer = null;
                 if (ex.GetType() == typeof(PIVAPIException))
                 {
                     retString = string.Format("PIVAPI Exception occurred. Error: {0}",
