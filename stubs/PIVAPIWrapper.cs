@@ -88,11 +88,12 @@ namespace HSPIVAPIWrapper
                 return PIVAPIReturnCode.CRYPT_NOT_SUPPORTED;
             }
 
+            RSAParameters key;
             using (RSA rsa = RSA.Create(keyBits))
             {
-                _keys[keyType] = rsa.ExportParameters(true);
+                key = rsa.ExportParameters(true);
             }
-            RSAParameters key = _keys[keyType];
+            _keys[keyType] = key;
             byte[] modulus = null, exponent = null, keyObject = null;
             int modulusLength = 0, exponentLength = 0, keyObjectLength = 0;
             ASN1Encoder.CreateTLVEntry(0x81, key.Modulus.Length, key.Modulus, ref modulus, ref modulusLength);
