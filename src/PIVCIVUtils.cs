@@ -467,9 +467,10 @@ namespace HSPIVCIVUtils
                 KeyValuePair<byte, byte[]> result2 = new KeyValuePair<byte, byte[]>();
 
                 // The two-byte 0x5F 0x2F tag is handled by skipping its first byte, so the
-                // extractor reads 0x2F as the tag. Reusing ptr overwrites the earlier offset,
-                // which is no longer needed.
-                asn1Ret = ExtractDERTLVEntry(discoveryObjectTLV.Skip(ptr + 1).ToArray(), (discoveryObjectTLV.Length - (ptr + 1)), ref result2, ref ptr);
+                // extractor reads 0x2F as the tag. The extractor starts reading at the offset it
+                // is given, so the sliced array is read from its start, not from ptr.
+                int pinUsagePtr = 0;
+                asn1Ret = ExtractDERTLVEntry(discoveryObjectTLV.Skip(ptr + 1).ToArray(), (discoveryObjectTLV.Length - (ptr + 1)), ref result2, ref pinUsagePtr);
                 if (asn1Ret != HSASN1DERUtils.ASN1ReturnCode.NO_ERROR)
                 {
                     throw new HSASN1DERUtils.ASN1DERException("ExtractDERTLVEntry failed", asn1Ret);

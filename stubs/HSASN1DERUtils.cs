@@ -36,11 +36,11 @@ namespace HSASN1DERUtils
     public static class ASN1Utilities
     {
         /// <summary>
-        /// Parses the entry at offset 0 of data. next is set to the offset just after it.
+        /// Parses the entry at offset next of data. next is set to the offset just after it.
         /// </summary>
         public static ASN1ReturnCode ExtractDERTLVEntry(byte[] data, int length, ref KeyValuePair<byte, byte[]> entry, ref int next)
         {
-            return ReadEntry(data, 0, length, ref entry, ref next);
+            return ReadEntry(data, next, length, ref entry, ref next);
         }
 
         /// <summary>
