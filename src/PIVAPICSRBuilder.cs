@@ -123,7 +123,7 @@ namespace HSPIVCIVUtils
             {
                 if (publicKey == null || (publicKey != null && publicKey.Length == 0))
                 {
-                    throw new PIVAPIException("PublicKey argument is invalid", PIVAPIReturnCode.NO_OP);
+                    throw new PIVAPIException("PublicKey argument is invalid", PIVAPIReturnCode.ARGUMENT_INVALID);
                 }
 
                 // This allocates unmanaged buffers inside publicKeyInfo. This method owns them and
@@ -146,11 +146,13 @@ namespace HSPIVCIVUtils
                 string retString = string.Empty;
                 if (ex.GetType() == typeof(PIVAPIException))
                 {
+                    retVal = (ex as PIVAPIException).ReturnCode;
                     retString = string.Format("PIVAPI Exception occurred. Error: {0}",
                         (ex as PIVAPIException).ReturnCode.ToStringValue());
                 }
                 else
                 {
+                    retVal = PIVAPIReturnCode.GENERAL_EXCEPTION;
                     retString = string.Format("Exception of type {0} occurred. Error: {1}",
                         ex.GetType(), ex.Message);
                 }
@@ -188,7 +190,7 @@ namespace HSPIVCIVUtils
 
                 if (publicKey == null || (publicKey != null && publicKey.Length == 0))
                 {
-                    throw new PIVAPIException("PublicKey argument is invalid", PIVAPIReturnCode.NO_OP);
+                    throw new PIVAPIException("PublicKey argument is invalid", PIVAPIReturnCode.ARGUMENT_INVALID);
                 }
 
                 retVal = BERTLVPublicKeyExtract(publicKey, out modulus, out exponent);
@@ -243,7 +245,7 @@ namespace HSPIVCIVUtils
                     throw new PIVAPIException(
                         string.Format("CreateASN1EncodePublicKey failed. {0}",
                             Utilities.GetLastErrorMessage(Utilities.GetLastError()))
-                        , retVal);
+                        , PIVAPIReturnCode.CRYPTO_ERROR);
                 }
             }
             catch (Exception ex)
@@ -251,11 +253,13 @@ namespace HSPIVCIVUtils
                 string retString = string.Empty;
                 if (ex.GetType() == typeof(PIVAPIException))
                 {
+                    retVal = (ex as PIVAPIException).ReturnCode;
                     retString = string.Format("PIVAPI Exception occurred. Error: {0}",
                         (ex as PIVAPIException).ReturnCode.ToStringValue());
                 }
                 else
                 {
+                    retVal = PIVAPIReturnCode.GENERAL_EXCEPTION;
                     retString = string.Format("Exception of type {0} occurred. Error: {1}",
                         ex.GetType(), ex.Message);
                 }
@@ -306,7 +310,7 @@ namespace HSPIVCIVUtils
 
                 if (publicKey == null || (publicKey != null && publicKey.Length == 0))
                 {
-                    throw new PIVAPIException("PublicKey argument is invalid", PIVAPIReturnCode.NO_OP);
+                    throw new PIVAPIException("PublicKey argument is invalid", PIVAPIReturnCode.ARGUMENT_INVALID);
                 }
 
                 // The two-byte 0x7F 0x49 tag is handled by skipping its first byte, so the
@@ -351,11 +355,13 @@ namespace HSPIVCIVUtils
                 exponent = null;
                 if (ex.GetType() == typeof(PIVAPIException))
                 {
+                    retVal = (ex as PIVAPIException).ReturnCode;
                     retString = string.Format("PIVAPI Exception occurred. Error: {0}",
                         (ex as PIVAPIException).ReturnCode.ToStringValue());
                 }
                 else
                 {
+                    retVal = PIVAPIReturnCode.GENERAL_EXCEPTION;
                     retString = string.Format("Exception of type {0} occurred. Error: {1}",
                         ex.GetType(), ex.Message);
                 }
@@ -416,12 +422,12 @@ namespace HSPIVCIVUtils
             {
                 if (modulus == null || (modulus != null && modulus.Length == 0))
                 {
-                    throw new PIVAPIException("Modulus argument is invalid", PIVAPIReturnCode.NO_OP);
+                    throw new PIVAPIException("Modulus argument is invalid", PIVAPIReturnCode.ARGUMENT_INVALID);
                 }
 
                 if (exponent == null || (exponent != null && exponent.Length == 0))
                 {
-                    throw new PIVAPIException("exponent argument is invalid", PIVAPIReturnCode.NO_OP);
+                    throw new PIVAPIException("exponent argument is invalid", PIVAPIReturnCode.ARGUMENT_INVALID);
                 }
 
                 asn1Rc = ASN1Encoder.CreateDERTLVEntry(ASN1TYPE.INTEGER, modulus.Length, modulus, 
@@ -475,11 +481,13 @@ namespace HSPIVCIVUtils
 
                 if (ex.GetType() == typeof(PIVAPIException))
                 {
+                    retVal = (ex as PIVAPIException).ReturnCode;
                     retString = string.Format("PIVAPI Exception occurred. Error: {0}",
                         (ex as PIVAPIException).ReturnCode.ToStringValue());
                 }
                 else
                 {
+                    retVal = PIVAPIReturnCode.GENERAL_EXCEPTION;
                     retString = string.Format("Exception of type {0} occurred. Error: {1}", ex.GetType(), ex.Message);
                 }
 
@@ -560,11 +568,13 @@ namespace HSPIVCIVUtils
                 string retString = string.Empty;
                 if (ex.GetType() == typeof(PIVAPIException))
                 {
+                    retVal = (ex as PIVAPIException).ReturnCode;
                     retString = string.Format("PIVAPI Exception occurred. Error: {0}",
                         (ex as PIVAPIException).ReturnCode.ToStringValue());
                 }
                 else
                 {
+                    retVal = PIVAPIReturnCode.GENERAL_EXCEPTION;
                     retString = string.Format("Exception of type {0} occurred. Error: {1}",
                         ex.GetType(), ex.Message);
                 }
@@ -689,8 +699,17 @@ namespace HSPIVCIVUtils
                 // Reads the value of the 7C response template, then parses its inner entries.
                 KeyValuePair<byte, byte[]> template = new KeyValuePair<byte, byte[]>();
                 int ptr = 0;
-                ASN1Utilities.ExtractDERTLVEntry(buffer, (int)bufferLen, ref template, ref ptr);
-                ASN1Utilities.ExtractDERTLVEntries(template.Value, template.Value.Length, ref readTLV);
+                asn1RC = ASN1Utilities.ExtractDERTLVEntry(buffer, (int)bufferLen, ref template, ref ptr);
+                if (asn1RC == ASN1ReturnCode.ERR_OK)
+                {
+                    asn1RC = ASN1Utilities.ExtractDERTLVEntries(template.Value, template.Value.Length, ref readTLV);
+                }
+                if (asn1RC != ASN1ReturnCode.ERR_OK)
+                {
+                    throw new PIVAPIException(
+                        string.Format("ExtractDERTLVEntries failed. {0}", asn1RC.ToStringValue()),
+                        PIVAPIReturnCode.INVALID_RESPONSE);
+                }
                 // The 0x82 entry is accepted only if its length equals the key size. For RSA1024
                 // that is 128 bytes.
                 KeyValuePair<byte, byte[]> sig = readTLV.Find(x => (x.Key == 0x82 && x.Value.Length == keyBits/8));
@@ -711,11 +730,13 @@ namespace HSPIVCIVUtils
                 buffer = null;
                 if (ex.GetType() == typeof(PIVAPIException))
                 {
+                    retVal = (ex as PIVAPIException).ReturnCode;
                     retString = string.Format("PIVAPI Exception occurred. Error: {0}",
                         (ex as PIVAPIException).ReturnCode.ToStringValue());
                 }
                 else
                 {
+                    retVal = PIVAPIReturnCode.GENERAL_EXCEPTION;
                     retString = string.Format("Exception of type {0} occurred. Error: {1}",
                         ex.GetType(), ex.Message);
                 }
@@ -819,11 +840,13 @@ namespace HSPIVCIVUtils
                 string retString = string.Empty;
                 if (ex.GetType() == typeof(PIVAPIException))
                 {
+                    retVal = (ex as PIVAPIException).ReturnCode;
                     retString = string.Format("PIVAPI Exception occurred. Error: {0}",
                         (ex as PIVAPIException).ReturnCode.ToStringValue());
                 }
                 else
                 {
+                    retVal = PIVAPIReturnCode.GENERAL_EXCEPTION;
                     retString = string.Format("Exception of type {0} occurred. Error: {1}",
                         ex.GetType(), ex.Message);
                 }
@@ -927,11 +950,13 @@ namespace HSPIVCIVUtils
                 string retString = string.Empty;
                 if (ex.GetType() == typeof(PIVAPIException))
                 {
+                    retVal = (ex as PIVAPIException).ReturnCode;
                     retString = string.Format("PIVAPI Exception occurred. Error: {0}",
                         (ex as PIVAPIException).ReturnCode.ToStringValue());
                 }
                 else
                 {
+                    retVal = PIVAPIReturnCode.GENERAL_EXCEPTION;
                     retString = string.Format("Exception of type {0} occurred. Error: {1}",
                         ex.GetType(), ex.Message);
                 }
@@ -1026,11 +1051,13 @@ namespace HSPIVCIVUtils
                 string retString = string.Empty;
                 if (ex.GetType() == typeof(PIVAPIException))
                 {
+                    retVal = (ex as PIVAPIException).ReturnCode;
                     retString = string.Format("PIVAPI Exception occurred. Error: {0}",
                         (ex as PIVAPIException).ReturnCode.ToStringValue());
                 }
                 else
                 {
+                    retVal = PIVAPIReturnCode.GENERAL_EXCEPTION;
                     retString = string.Format("Exception of type {0} occurred. Error: {1}",
                         ex.GetType(), ex.Message);
                 }
@@ -1109,11 +1136,13 @@ namespace HSPIVCIVUtils
                 string retString = string.Empty;
                 if (ex.GetType() == typeof(PIVAPIException))
                 {
+                    retVal = (ex as PIVAPIException).ReturnCode;
                     retString = string.Format("PIVAPI Exception occurred. Error: {0}",
                         (ex as PIVAPIException).ReturnCode.ToStringValue());
                 }
                 else
                 {
+                    retVal = PIVAPIReturnCode.GENERAL_EXCEPTION;
                     retString = string.Format("Exception of type {0} occurred. Error: {1}",
                         ex.GetType(), ex.Message);
                 }

@@ -108,7 +108,7 @@ namespace HSPIVAPIWrapper
         /// GENERAL AUTHENTICATE: data is 7C { 82 00, 81 block }. The raw RSA private-key
         /// operation on the block with the keyType slot's key is answered as 7C { 82 result }.
         /// </summary>
-        public PIVAPIReturnCode Crypt(uint cardHandle, AlgoId algoId, PIVKeyType keyType, byte[] data, uint dataLength,
+        public virtual PIVAPIReturnCode Crypt(uint cardHandle, AlgoId algoId, PIVKeyType keyType, byte[] data, uint dataLength,
             ref byte[] buffer, ref uint bufferLength)
         {
             if (!_handles.Contains(cardHandle))
