@@ -810,7 +810,7 @@ namespace HSPIVCIVUtils
                     new CERT_RDN()
                     {
                         // A single attribute in a single RDN.
-                        cDRNAttr = (uint)(rgRDNAttr.Length),
+                        cRDNAttr = (uint)(rgRDNAttr.Length),
                         rgRDNAttr = UnmanagedMemoryUtils.ArrayToIntPtr<CERT_RDN_ATTR>(rgRDNAttr)
                     }
                 };

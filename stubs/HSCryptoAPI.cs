@@ -101,7 +101,7 @@ namespace HSCryptoAPI
     [StructLayout(LayoutKind.Sequential)]
     public struct CERT_RDN
     {
-        public uint cDRNAttr;
+        public uint cRDNAttr;
         public IntPtr rgRDNAttr;
     }
 
@@ -259,7 +259,7 @@ namespace HSCryptoAPI
                     CERT_RDN rdn = Marshal.PtrToStructure<CERT_RDN>(name.rgRDN + (i * rdnSize));
                     using (writer.PushSetOf())
                     {
-                        for (int j = 0; j < rdn.cDRNAttr; j++)
+                        for (int j = 0; j < rdn.cRDNAttr; j++)
                         {
                             CERT_RDN_ATTR attr = Marshal.PtrToStructure<CERT_RDN_ATTR>(rdn.rgRDNAttr + (j * attrSize));
                             using (writer.PushSequence())
