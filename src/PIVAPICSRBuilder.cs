@@ -772,7 +772,7 @@ namespace HSPIVCIVUtils
             };
 
             byte[] encoded = null;
-            IntPtr pEncoddSValue = IntPtr.Zero;
+            IntPtr pNameInfo = IntPtr.Zero;
 
             try
             {
@@ -823,11 +823,11 @@ namespace HSPIVCIVUtils
 
                 // The whole nested structure of pointers must stay allocated until the encode call
                 // returns. All of it is released in finally, innermost first.
-                UnmanagedMemoryUtils.StructureToIntPtr<CERT_NAME_INFO>(cert_name_info, ref pEncoddSValue);
+                UnmanagedMemoryUtils.StructureToIntPtr<CERT_NAME_INFO>(cert_name_info, ref pNameInfo);
                 if (!CryptoAPI.CryptAllocateAndEncodeObject(
                         (uint)X509CERT_ENCODING_TYPE.PKCS_7_ASN_ENCODING | (uint)X509CERT_ENCODING_TYPE.X509_ASN_ENCODING,
                         (int)PKCS_OBJID_TYPE.X509_NAME,
-                        pEncoddSValue,
+                        pNameInfo,
                         out encoded,
                         ref encodedSize))
                 {
@@ -886,9 +886,9 @@ namespace HSPIVCIVUtils
                     UnmanagedMemoryUtils.FreeMemory(cert_name_info.rgRDN);
                 }
 
-                if (pEncoddSValue != IntPtr.Zero) 
+                if (pNameInfo != IntPtr.Zero) 
                 {
-                    UnmanagedMemoryUtils.FreeMemory(pEncoddSValue);
+                    UnmanagedMemoryUtils.FreeMemory(pNameInfo);
                 }
                 outEncoded = encoded;
             }

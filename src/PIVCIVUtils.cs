@@ -47,7 +47,7 @@ namespace HSPIVCIVUtils
             // replaces it.
             PIVAPIReturnCode ret = PIVAPIReturnCode.CRYPT_OK;
             UInt32 cardHandle = 0;
-            Byte[] decsriptions = null;
+            Byte[] descriptions = null;
             UInt32 descriptionsLength = 0;
             List<string> availReaders = null;
 
@@ -55,14 +55,14 @@ namespace HSPIVCIVUtils
             {
                 // Obtain descriptions of any available readers
                 descriptionsLength = 2048;
-                decsriptions = new Byte[descriptionsLength];
+                descriptions = new Byte[descriptionsLength];
                 // Zero-filling the buffer means any unused tail reads as terminators rather than
                 // stale bytes.
-                decsriptions.Fill((byte)0);
+                descriptions.Fill((byte)0);
 
                 // No reader label is passed, so this connection is used only to get the reader
                 // description list back from the wrapper.
-                ret = wrapper.Connect(true, PIVConnectionDescriptionTags.TGT_LABEL, null, PIVConnectionDescriptionTags.TGT_USERDATA, null, ref decsriptions, ref descriptionsLength, out cardHandle);
+                ret = wrapper.Connect(true, PIVConnectionDescriptionTags.TGT_LABEL, null, PIVConnectionDescriptionTags.TGT_USERDATA, null, ref descriptions, ref descriptionsLength, out cardHandle);
                 if (ret != PIVAPIReturnCode.CRYPT_OK)
                 {
                     throw new PIVAPIException($"PIVConnect failed", ret);
@@ -70,12 +70,12 @@ namespace HSPIVCIVUtils
 
                 // An empty or missing description list is reported as CRYPT_ERROR_NOT_FOUND, which
                 // callers can tell apart from a connect failure.
-                if (decsriptions == null || (descriptionsLength == 0))
+                if (descriptions == null || (descriptionsLength == 0))
                 {
                     throw new PIVAPIException(HSPIVCIVUtilsResource.PIVCONNECT_ERR_NOREADERS, PIVAPIReturnCode.CRYPT_ERROR_NOT_FOUND);
                 }
 
-                if (decsriptions != null && (descriptionsLength != 0))
+                if (descriptions != null && (descriptionsLength != 0))
                 {
                     // Start offset of the reader name currently being scanned.
                     int iCurPos = 0;
@@ -83,9 +83,9 @@ namespace HSPIVCIVUtils
                     // Parse the read names as the overall string contains additional sub strings added by Microsoft internally
                     for (var i = 0; i < descriptionsLength; i++)
                     {
-                        if (decsriptions[i] == 0x00)
+                        if (descriptions[i] == 0x00)
                         {
-                            string RdrName = Encoding.ASCII.GetString(decsriptions, iCurPos, i - iCurPos);
+                            string RdrName = Encoding.ASCII.GetString(descriptions, iCurPos, i - iCurPos);
                             // The list is created only when the first name is found, so the caller
                             // receives null, never an empty list.
                             if (availReaders == null)
@@ -95,7 +95,7 @@ namespace HSPIVCIVUtils
                             availReaders.Add(RdrName);
                             // A zero byte right after a terminator ends the list. Otherwise the
                             // next name starts one byte past this terminator.
-                            if (((i + 1) < descriptionsLength) && (decsriptions[i + 1] == 0x00))
+                            if (((i + 1) < descriptionsLength) && (descriptions[i + 1] == 0x00))
                             {
                                 break;
                             }
@@ -107,7 +107,7 @@ namespace HSPIVCIVUtils
                     }
 
                     // Writes the raw description buffer as hex and ASCII to the console.
-                    Console.WriteLine(HSUtils.Utilities.DumpHexWithAscii(decsriptions, (int)descriptionsLength, null));
+                    Console.WriteLine(HSUtils.Utilities.DumpHexWithAscii(descriptions, (int)descriptionsLength, null));
                 }
             }
             catch (Exception ex)
