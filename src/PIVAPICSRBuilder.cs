@@ -31,7 +31,7 @@ namespace HSPIVCIVUtils
             UNKNOWN = 0,
             BIG,
             LITTLE,
-            MIN = 1,
+            MIN = BIG,
             MAX = LITTLE
         }
 
@@ -319,7 +319,7 @@ namespace HSPIVCIVUtils
                 KeyValuePair<byte, byte[]> keyObject = new KeyValuePair<byte, byte[]>();
                 int ptr = 0;
                 rc = ASN1Utilities.ExtractDERTLVEntry(
-                        publicKey.Skip(1).ToArray<byte>(),
+                        publicKey.Skip(1).ToArray(),
                         publicKey.Length - 1,
                         ref keyObject,
                         ref ptr);
@@ -646,7 +646,7 @@ namespace HSPIVCIVUtils
                 byte[] dataField1 = new byte[16];
                 int dataField1Index = dataField1.Length;
                 byte[] dataField0 = new byte[16];
-                int dataField0Index = dataField1.Length;
+                int dataField0Index = dataField0.Length;
 
                 asn1RC = ASN1Utilities.MakeDERTLVLength(preSignedPKCS1v15.Length, ref dataField1, ref dataField1Index);
                 if (asn1RC != ASN1ReturnCode.ERR_OK)
@@ -862,10 +862,9 @@ namespace HSPIVCIVUtils
                 {
                     foreach (CERT_RDN_ATTR attr in rgRDNAttr)
                     {
-                        CERT_RDN_ATTR tmpAttr = (CERT_RDN_ATTR)attr;
-                        if (tmpAttr.Value.pbData != IntPtr.Zero)
+                        if (attr.Value.pbData != IntPtr.Zero)
                         {
-                            UnmanagedMemoryUtils.FreeMemory(tmpAttr.Value.pbData);
+                            UnmanagedMemoryUtils.FreeMemory(attr.Value.pbData);
                         }
                     }
                 }
@@ -1044,7 +1043,7 @@ namespace HSPIVCIVUtils
                 Array.Copy(hashMagicOID, 0, preSigned, index, hashMagicOID.Length);
                 index += hashMagicOID.Length;
 
-                Array.Copy(hash, 0, preSigned, index, (int)hash.Length);
+                Array.Copy(hash, 0, preSigned, index, hash.Length);
             }
             catch (Exception ex)
             {
